@@ -32,6 +32,7 @@ namespace AzureMLPrediction
             WebResponse wr;
 
             string line;
+            errval = "";
             try
             {
                 wrGETURL = WebRequest.Create(helpuri);
@@ -42,8 +43,8 @@ namespace AzureMLPrediction
             }
             catch (System.Exception e)
             {
-                // On failure the schema stays as it was, so a later prediction reuses the previous
-                // schema, or a null one on first use.
+                // On failure the schema stays as it was, and azurePredict and getJson return this
+                // message.
                 errval = "Failed to connect to REST API endpoint: " + e.Message + ". Please check the URL";
                 return;
             }
@@ -248,6 +249,10 @@ namespace AzureMLPrediction
             // The schema is fetched on every call here, while the fast variants reuse whatever
             // schema an earlier call left behind.
             getJsonFromHttpHelp(); //once, then rinse-repeat
+            if (errval != "")
+            {
+                return errval;
+            }
             int zz = rowwise ? inputRange.Rows.Count : inputRange.Columns.Count;
 
             string tmpjs = jsonschema;
@@ -259,7 +264,7 @@ namespace AzureMLPrediction
         {
             setUriAndKey(uri, key);
             getJsonFromHttpHelp();
-            return jsonschema;
+            return errval != "" ? errval : jsonschema;
         }
 
         //Fast, JSON
@@ -294,8 +299,7 @@ namespace AzureMLPrediction
         public string vAzureFastPredict(Microsoft.Office.Interop.Excel.Range inp, int numcols = -1, string jsonSchema1 = "", string uri = "", string key = "")
         {
             // Only the first row of the given range is sent.
-            this.azureFastPredict(inp.Rows[1], numcols, jsonSchema1, uri, key);
-            return outval;
+            return this.azureFastPredict(inp.Rows[1], numcols, jsonSchema1, uri, key);
         }
 
         //columnwise version
