@@ -44,16 +44,23 @@ namespace Example
             AzureMLPredict predictor = new AzureMLPredict();
             foreach (string function in args.Skip(3))
             {
-                switch (function)
-                {
-                    case "getJson": Console.WriteLine(function + ": " + predictor.getJson(uri, key)); break;
-                    case "azurePredict": Console.WriteLine(function + ": " + predictor.azurePredict(range, uri, key, range.Columns.Count)); break;
-                    case "azureFastPredict": Console.WriteLine(function + ": " + predictor.azureFastPredict(range, -1, "", uri, key)); break;
-                    case "vAzureFastPredict": Console.WriteLine(function + ": " + predictor.vAzureFastPredict(range, -1, "", uri, key)); break;
-                    case "hAzureFastPredict": Console.WriteLine(function + ": " + predictor.hAzureFastPredict(range, -1, "", uri, key)); break;
-                    case "azureFastPredictMultiRow": Console.WriteLine(function + ": " + predictor.azureFastPredictMultiRow(range)); break;
-                    default: Console.WriteLine("usage: Example.exe register | unregister | SHEET.csv URI KEY FUNCTION..."); break;
-                }
+                string result = Evaluate(predictor, function, range, uri, key);
+                Console.WriteLine(result == null ? "usage: Example.exe register | unregister | SHEET.csv URI KEY FUNCTION..." : function + ": " + result);
+            }
+        }
+
+        // The formula's result, or null for a name that is no formula
+        private static string Evaluate(AzureMLPredict predictor, string function, Range range, string uri, string key)
+        {
+            switch (function)
+            {
+                case "getJson": return predictor.getJson(uri, key);
+                case "azurePredict": return predictor.azurePredict(range, uri, key, range.Columns.Count);
+                case "azureFastPredict": return predictor.azureFastPredict(range, -1, "", uri, key);
+                case "vAzureFastPredict": return predictor.vAzureFastPredict(range, -1, "", uri, key);
+                case "hAzureFastPredict": return predictor.hAzureFastPredict(range, -1, "", uri, key);
+                case "azureFastPredictMultiRow": return predictor.azureFastPredictMultiRow(range);
+                default: return null;
             }
         }
     }

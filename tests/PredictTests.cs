@@ -69,7 +69,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AzureFastPredictMultiRowPostsToScoreMultiRowOnlyOnce()
+        public void AzureFastPredictMultiRowPostsToScoreMultiRowForOneCallOnly()
         {
             Range row = new Range(new object[,] { { "1", "2" } });
             predictor.getJson(service.Uri, "secret");

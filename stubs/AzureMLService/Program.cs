@@ -21,9 +21,10 @@ namespace AzureMLService
             string[] names = args.Skip(2).Select(a => a.Split('=')[0]).ToArray();
             double[] weights = args.Skip(2).Select(a => double.Parse(a.Split('=')[1], CultureInfo.InvariantCulture)).ToArray();
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
+            string prefix = "http://127.0.0.1:" + args[0] + "/";
+            listener.Prefixes.Add(prefix);
             listener.Start();
-            Console.WriteLine("Listening on http://127.0.0.1:" + args[0] + "/");
+            Console.WriteLine("Listening on " + prefix);
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
