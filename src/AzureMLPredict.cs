@@ -112,7 +112,8 @@ namespace AzureMLPrediction
                     if (readFeatVector && temp == '0')
                     {
                         //take next cell in that row
-                        toAdd = rowwise ? inputRange.Cells[currRow + 1, cellCounter].Value2.ToString() : inputRange.Cells[cellCounter, currRow + 1].Value2.ToString();
+                        //an empty cell is sent as an empty value
+                        toAdd = rowwise ? Convert.ToString(inputRange.Cells[currRow + 1, cellCounter].Value2) : Convert.ToString(inputRange.Cells[cellCounter, currRow + 1].Value2);
                         cellCounter++;
                     }
                     output += toAdd;
@@ -159,7 +160,9 @@ namespace AzureMLPrediction
                         //remember to split and clean
                         string[] ot = prediction.Split(',');
                         int totallength = ot.Length;
-                        outval = "";
+                        // Each row's answer follows the earlier rows', after the same separator.
+                        if (outval != "")
+                            outval += ", ";
                         for (int hh = 0; hh < totallength; hh++)
                         {
                         // A separator goes before every piece except the first; with three pieces
@@ -246,8 +249,8 @@ namespace AzureMLPrediction
             rowwise = true;
             inputRange = inp;
             outval = "";
-            // The schema is fetched on every call here, while the fast variants reuse whatever
-            // schema an earlier call left behind.
+            // The schema is fetched on every call here, while the fast variants use a given schema
+            // or reuse whatever schema an earlier call left behind.
             getJsonFromHttpHelp(); //once, then rinse-repeat
             if (errval != "")
             {
@@ -275,9 +278,9 @@ namespace AzureMLPrediction
             rowwise = true;
             inputRange = inp;
             outval = "";
-            // The jsonSchema1 argument is not used; the stored schema from a previous getJson or
+            // A given jsonSchema1 is used; else the stored schema from a previous getJson or
             // azurePredict call is.
-            return predict(jsonschema);
+            return predict(jsonSchema1 != "" ? jsonSchema1 : jsonschema);
         }
 
         //Fast, JSON for multi-row predictions
@@ -288,10 +291,17 @@ namespace AzureMLPrediction
             // The suffix is appended straight onto the score address, giving .../scoremultirow.
             this.predictionuri = predictionuri + "multirow";
             // Passing no address keeps the suffixed address in place for this one call, and it is
-            // restored afterwards; an exception would skip the restore.
-            string tmp = azureFastPredict(inp);
-            //set back
-            this.predictionuri = oldUri;
+            // restored afterwards, even when the call throws.
+            string tmp;
+            try
+            {
+                tmp = azureFastPredict(inp);
+            }
+            finally
+            {
+                //set back
+                this.predictionuri = oldUri;
+            }
             return tmp;
         }
 
@@ -313,7 +323,7 @@ namespace AzureMLPrediction
             inputRange = inp;
             outval = "";
 
-            return predict(jsonschema);
+            return predict(jsonSchema1 != "" ? jsonSchema1 : jsonschema);
         }
 
 
@@ -322,11 +332,12 @@ namespace AzureMLPrediction
         public static void RegisterFunction(Type type)
         {
             // Marking the class Programmable lets the spreadsheet list it as an automation add-in.
-            Registry.ClassesRoot.CreateSubKey(GetCLSIDSubKeyName(type,"Programmable"));
+            Registry.ClassesRoot.CreateSubKey(GetCLSIDSubKeyName(type,"Programmable")).Close();
             RegistryKey key = Registry.ClassesRoot.OpenSubKey(GetCLSIDSubKeyName(type,"InprocServer32"), true);
             // The default value of InprocServer32 points at the runtime loader with a full path,
             // since a bare file name may not resolve.
             key.SetValue("", System.Environment.SystemDirectory + @"\mscoree.dll", RegistryValueKind.String);
+            key.Close();
         }
 
         private static string GetCLSIDSubKeyName(Type type, string subKeyName)

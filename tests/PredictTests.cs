@@ -56,16 +56,18 @@ namespace Tests
         }
 
         [Fact]
-        public void AzurePredictReturnsTheLastRowAndItsScore()
+        public void AzurePredictReturnsEachRowAndItsScore()
         {
-            Assert.Equal("5, 6, 13", predictor.azurePredict(sheet, service.Uri, "secret", 2));
+            Assert.Equal("10, 0, 20, 3, 4, 8, 5, 6, 13", predictor.azurePredict(sheet, service.Uri, "secret", 2));
         }
 
         [Fact]
         public void AzureFastPredictKeepsTheEarlierSchemaUriAndKey()
         {
             predictor.getJson(service.Uri, "secret");
-            Assert.Equal("5, 6, 13", predictor.azureFastPredict(sheet));
+            Assert.Equal("10, 0, 20, 3, 4, 8, 5, 6, 13", predictor.azureFastPredict(sheet));
+            // A schema given as an argument serves an object that has none stored
+            Assert.Equal("10, 0, 20", new AzureMLPredict().azureFastPredict(sheet.Rows[1], -1, predictor.getJson(), service.Uri, "secret"));
         }
 
         [Fact]
@@ -81,6 +83,14 @@ namespace Tests
             }
             Assert.True(service.Lines.TryTake(out line, 10000));
             Assert.EndsWith("/score 200", line);
+            // A call that fails, here for want of a schema, restores the address too
+            AzureMLPredict fresh = new AzureMLPredict();
+            Assert.Throws<NullReferenceException>(() => fresh.azureFastPredict(row, -1, "", service.Uri, "secret"));
+            Assert.Throws<NullReferenceException>(() => fresh.azureFastPredictMultiRow(row));
+            fresh.getJson();
+            fresh.azureFastPredict(row);
+            Assert.True(service.Lines.TryTake(out line, 10000) && service.Lines.TryTake(out line, 10000));
+            Assert.EndsWith("/score 200", line);
         }
 
         [Fact]
@@ -94,7 +104,8 @@ namespace Tests
         public void HAzureFastPredictSendsEachColumn()
         {
             predictor.getJson(service.Uri, "secret");
-            Assert.Equal("0, 4, 2", predictor.hAzureFastPredict(sheet));
+            Assert.Equal("10, 3, 21.5, 0, 4, 2", predictor.hAzureFastPredict(sheet));
+            Assert.Equal("10, 3, 21.5", new AzureMLPredict().hAzureFastPredict(sheet.Columns[1], -1, predictor.getJson(), service.Uri, "secret"));
         }
 
         [Fact]
@@ -107,6 +118,9 @@ namespace Tests
             string dead = "http://127.0.0.1:1/workspaces/w/services/s/score";
             Assert.StartsWith("Failed to connect to REST API endpoint: ", new AzureMLPredict().azurePredict(sheet, dead, "secret", 2));
             Assert.StartsWith("Failed to connect to REST API endpoint: ", predictor.getJson(dead));
+            // An empty cell is sent as an empty value, which the service refuses
+            Range gap = new Range(new object[,] { { "1", null } });
+            Assert.StartsWith("Failed to connect to prediction REST API endpoint: ", predictor.azurePredict(gap, service.Uri, "secret", 2));
         }
     }
 }
