@@ -181,8 +181,7 @@ namespace AzureMLPrediction
             }
             catch (System.Exception e)
             {
-                // The doubled semicolon is an empty statement and has no effect.
-                errval = "Failed to connect to prediction REST API endpoint: " + e.Message + ". Please check the URL."; ;
+                errval = "Failed to connect to prediction REST API endpoint: " + e.Message + ". Please check the URL.";
             }
         }
 
