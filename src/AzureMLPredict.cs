@@ -91,12 +91,10 @@ namespace AzureMLPrediction
             bool readFeatVector = false;
             string matcher = "\"FeatureVector\"";
             int matchLen = matcher.Length;
-            string matcher1 = "\"score000\"";
-            int matchLen1 = matcher1.Length;
             int cellCounter = 1;
             //iterate through the whole string, pick up each "0" that appears within Feature Vector and replace it
             //with the entry from the sheet.  The way to tell is to look back and see if we have already encountered "Feature Vector"
-            using (StreamReader reader = new StreamReader((Stream)stream))
+            using (StreamReader reader = new StreamReader(stream))
             {
                 // The counter bound stops the loop after at most Length+1 reads, so a stream that
                 // never reports its end cannot loop forever.
@@ -152,8 +150,6 @@ namespace AzureMLPrediction
                     using (StreamReader reader = new StreamReader(responseStream))
                     {
                         string prediction = reader.ReadToEnd();
-                        //get number of entries
-                        int rows = rowwise ? inputRange.Columns.Count : this.inputRange.Rows.Count;
                         //remove quotes
                         prediction = System.Text.RegularExpressions.Regex.Replace(
                                     prediction, "\"", String.Empty);
@@ -255,10 +251,7 @@ namespace AzureMLPrediction
             {
                 return errval;
             }
-            int zz = rowwise ? inputRange.Rows.Count : inputRange.Columns.Count;
-
-            string tmpjs = jsonschema;
-            return predict(tmpjs);
+            return predict(jsonschema);
         }
 
         //Get scoring schema
