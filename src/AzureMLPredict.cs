@@ -154,22 +154,22 @@ namespace AzureMLPrediction
                         prediction = System.Text.RegularExpressions.Regex.Replace(
                                     prediction, "\"", String.Empty);
                         //remember to split and clean
-                        string[] ot = prediction.Split(',');
-                        int totallength = ot.Length;
+                        string[] pieces = prediction.Split(',');
+                        int totallength = pieces.Length;
                         // Each row's answer follows the earlier rows', after the same separator.
                         if (outval != "")
                             outval += ", ";
-                        for (int hh = 0; hh < totallength; hh++)
+                        for (int i = 0; i < totallength; i++)
                         {
-                        // A separator goes before every piece except the first; with three pieces
-                        // a,b,c the result is "a, b, c".
-                        if ((hh>0) && (hh<=(totallength-1)))
-                                outval += ", ";               
-                         // Brackets and quotes are removed so a response such as ["1","2"] becomes
-                         // 1, 2.
-                         string hit = System.Text.RegularExpressions.Regex.Replace(ot[hh], "]", String.Empty);
-                         if (hit.Contains("["))
-                                 hit = System.Text.RegularExpressions.Regex.Replace(hit, "\\[", String.Empty);
+                            // A separator goes before every piece except the first; with three pieces
+                            // a,b,c the result is "a, b, c".
+                            if (i > 0)
+                                outval += ", ";
+                            // Brackets and quotes are removed so a response such as ["1","2"] becomes
+                            // 1, 2.
+                            string hit = System.Text.RegularExpressions.Regex.Replace(pieces[i], "]", String.Empty);
+                            if (hit.Contains("["))
+                                hit = System.Text.RegularExpressions.Regex.Replace(hit, "\\[", String.Empty);
                             outval += hit;
                         }
                     }
@@ -222,12 +222,12 @@ namespace AzureMLPrediction
         {
             //do predictions across range
             int iter = rowwise ? inputRange.Rows.Count : inputRange.Columns.Count;
-            for (int qz = 0; qz < iter; qz++)
+            for (int currRow = 0; currRow < iter; currRow++)
             {
                 // The error is cleared before each row so an earlier failure does not end this
                 // run.
                 errval = "";
-                doPredictions(tmpjs, qz);
+                doPredictions(tmpjs, currRow);
                 if (errval != "")
                 {
                     return errval;
