@@ -27,7 +27,7 @@ namespace Tests
             process = Process.Start(new ProcessStartInfo("mono", exe + " " + port + " secret a=2 b=0.5") { UseShellExecute = false, RedirectStandardOutput = true });
             process.OutputDataReceived += (sender, e) => { if (e.Data != null) Lines.Add(e.Data); };
             process.BeginOutputReadLine();
-            Lines.TryTake(out string listening, 20000);
+            Lines.TryTake(out _, 20000);
             Uri = "http://127.0.0.1:" + port + "/workspaces/w/services/s/score";
         }
 
