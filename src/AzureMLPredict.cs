@@ -155,11 +155,10 @@ namespace AzureMLPrediction
                                     prediction, "\"", String.Empty);
                         //remember to split and clean
                         string[] pieces = prediction.Split(',');
-                        int totallength = pieces.Length;
                         // Each row's answer follows the earlier rows', after the same separator.
                         if (outval != "")
                             outval += ", ";
-                        for (int i = 0; i < totallength; i++)
+                        for (int i = 0; i < pieces.Length; i++)
                         {
                             // A separator goes before every piece except the first; with three pieces
                             // a,b,c the result is "a, b, c".
